@@ -276,10 +276,9 @@ namespace NUtility
                 }
                 catch (Exception)
                 {
-                    // A file that fails to parse is renamed to config-broken.xml and replaced by
-                    // the master copy. If a config-broken.xml already exists, File.Move throws and
-                    // the outer catch leaves doc null.
-                    File.Move(config, config.Replace(".xml", "-broken.xml"));
+                    // A file that fails to parse is renamed to config-broken.xml, taking the place of
+                    // any earlier broken file, and replaced by the master copy.
+                    File.Move(config, config.Replace(".xml", "-broken.xml"), true);
                     File.Copy(GetDataDirectory() + "Config-master-dont-edit.xml", config);
                     doc.Load(config);
                 }
@@ -377,6 +376,10 @@ namespace NUtility
             }
 
             CheckForConfigUpdate();
+            if (!usedSettings.Contains(xpath))
+            {
+                usedSettings.Add(xpath);
+            }
             if (settingsCache.Contains(xpath))
             {
                 return (String)settingsCache[xpath];
@@ -415,10 +418,9 @@ namespace NUtility
             float retVal = defaultValue;
             try
             {
-                // The value is parsed with invariant culture but the default is formatted with the
-                // current culture. With a decimal comma, a default of 1.5 becomes "1,5", which
-                // fails to parse and falls back to the default.
-                retVal = float.Parse(GetSetting(xpath, defaultValue.ToString()), System.Globalization.NumberFormatInfo.InvariantInfo);
+                // The default is formatted and the value parsed with invariant culture, so a decimal
+                // comma in the current culture changes neither.
+                retVal = float.Parse(GetSetting(xpath, defaultValue.ToString(System.Globalization.NumberFormatInfo.InvariantInfo)), System.Globalization.NumberFormatInfo.InvariantInfo);
             }
             catch (Exception ex)
             {
@@ -550,10 +552,9 @@ namespace NUtility
                 Logger.Debug("Used Settings:");
                 usedSettings.Sort();
 
-                // The lines come from config.xml in the data folder, not the user-data config. The
-                // trimmed file is built by matching text line by line, taking the first match for
-                // each tag.
-                String[] cfgLines = File.ReadAllLines(GetDataDirectory() + "config.xml");
+                // The lines come from the user-data config.xml. The trimmed file is built by
+                // matching text line by line, taking the first match for each tag.
+                String[] cfgLines = File.ReadAllLines(GetUserDataDirectory() + "config.xml");
                 String tmpFile = GetDataDirectory() + "Config-master-dont-edit-trimmed.xml";
                 StreamWriter writer = File.CreateText(tmpFile);
                 writer.WriteLine("<Settings>");
