@@ -19,13 +19,8 @@ namespace Tests
             + "<recording id=\"10\" name=\"Evening News\" status=\"pending\"/>\n<recording id=\"11\" name=\"Late Film\" status=\"recording\"/>\n"
             + "<recording id=\"12\" name=\"Quiz Hour\" status=\"completed\"/>\n<livetv channel=\"1\"/>\n</server>";
         readonly string folder = Directory.CreateTempSubdirectory().FullName + Path.DirectorySeparatorChar;
-        readonly string server;
+        readonly int port = FreePort();
         Process standIn;
-
-        public HelperTests()
-        {
-            server = "-server:localhost:" + FreePort();
-        }
 
         static int FreePort()
         {
@@ -39,12 +34,12 @@ namespace Tests
         void StartStandIn(string state)
         {
             File.WriteAllText(folder + "server.xml", state);
-            standIn = Start("RecordingServer", server.Replace("-server:localhost:", "-port:"), "-pin:1234", "-data:" + folder + "server.xml");
+            standIn = Start("RecordingServer", "-port:" + port, "-pin:1234", "-data:" + folder + "server.xml");
             for (int i = 0; i < 200; i++)
             {
                 try
                 {
-                    new TcpClient("localhost", int.Parse(server.Substring(server.LastIndexOf(':') + 1))).Dispose();
+                    new TcpClient("localhost", port).Dispose();
                     return;
                 }
                 catch (SocketException)
@@ -69,7 +64,7 @@ namespace Tests
         /// </summary>
         string Helper(params string[] args)
         {
-            Process helper = Start("NScriptHelper", [server, .. args]);
+            Process helper = Start("NScriptHelper", ["-server:localhost:" + port, .. args]);
             string output = helper.StandardOutput.ReadToEnd();
             Assert.True(helper.WaitForExit(60000));
             return output;
