@@ -53,14 +53,14 @@ namespace RecordingServer
             {
                 HttpListenerContext context = listener.GetContext();
                 NameValueCollection query = context.Request.QueryString;
-                string line = "";
+                string path = context.Request.Url.AbsolutePath;
+                string line = path;
                 foreach (string key in query.AllKeys)
                 {
                     line += " " + key + "=" + query[key];
                 }
-                Console.WriteLine(context.Request.Url.AbsolutePath + line);
+                Console.WriteLine(line);
 
-                string path = context.Request.Url.AbsolutePath;
                 string xml = path == "/service" || path == "/services/service" ? Answer(query) : Fail("Unknown path " + path);
                 byte[] body = Encoding.UTF8.GetBytes(xml);
                 context.Response.ContentType = "text/xml; charset=utf-8";
