@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using NUtility;
 using Xunit;
@@ -59,6 +60,20 @@ namespace Tests
                 Assert.Equal(broken, File.ReadAllText(folders.UserData("config-broken.xml")));
                 Assert.Equal("DEBUG", settings.GetSetting("/Settings/General/LogLevel", "none"));
             }
+        }
+
+        [Fact]
+        public void ChangeOnDiskIsPickedUpAndKeepsMvpModeAndClient()
+        {
+            SettingsHelper settings = folders.UseConfig(Typed);
+            settings.SetOverride("/MVPMode", "true");
+            settings.SetOverride("/ClientIdentifier", "kitchen");
+            // The file is checked at most once every 10 seconds.
+            Thread.Sleep(10500);
+            File.WriteAllText(folders.UserData("config.xml"), Typed.Replace("<Count>5", "<Count>7"));
+            Assert.Equal(7, settings.GetSetting("/Settings/General/Count", 1));
+            Assert.Equal("false", settings.GetSetting("/Settings/General/EnableAnimation", "true"));
+            Assert.Equal("kitchen", settings.GetSetting("/ClientIdentifier", "none"));
         }
 
         [Fact]

@@ -14,8 +14,8 @@ namespace NScriptHelper
     class Program
     {
         /// <summary>
-        /// Cached session id; stays null until a login succeeds, so every command can call GetSID
-        /// and skip work when it returns null.
+        /// Cached session id; stays null until a login succeeds, and is cleared by -pin: and -server:,
+        /// so every command can call GetSID and skip work when it returns null.
         /// </summary>
         static string sid = null;
         static string pin = "0000";
@@ -354,6 +354,7 @@ namespace NScriptHelper
                     // Everything after the first colon is used, so a PIN may itself contain
                     // colons.
                     pin = arg.Substring(arg.IndexOf(":") + 1);
+                    sid = null;
                 }
                 else if (arg.ToLower().StartsWith("-server:"))
                 {
@@ -362,6 +363,7 @@ namespace NScriptHelper
                     {
                         server = "http://" + server;
                     }
+                    sid = null;
                 }
                 else if (arg.ToLower().StartsWith("-updateepg"))
                 {

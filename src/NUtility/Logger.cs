@@ -249,6 +249,7 @@ namespace NUtility
                                 }
                                 writer = File.CreateText(logfile);
                                 writer.WriteLine("[...startup]");
+                                logLength = 0;
                             }
                             catch (Exception)
                             {
@@ -316,8 +317,8 @@ namespace NUtility
                                 }
                                 writer = File.CreateText(logfile);
                                 writer.WriteLine("[...rollover]");
-                                // The count restarts only at a rollover; it also starts at zero
-                                // for the file opened at startup.
+                                // The count restarts at a rollover, as it does for each file
+                                // opened at startup.
                                 logLength = 0;
                             }
                         }
@@ -366,7 +367,10 @@ namespace NUtility
             try
             {
                 Info("Flushing logs");
-                writer.Flush();
+                lock (locker)
+                {
+                    writer.Flush();
+                }
             }
             catch (Exception)
             {

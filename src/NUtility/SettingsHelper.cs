@@ -17,7 +17,7 @@ namespace NUtility
         private static string dbFileName = "npvr.db3";
         private static string dataDirectory = @"C:\Users\Public\NPVR-data\";
         private static string userDataDirectory = @"C:\Users\Public\NPVR-data\";
-        private static string installDirectory = @"C:\Program Files\NPVR\";
+        private static string installDirectory = null;
 
         private static SettingsHelper singleton;
         private Hashtable settingsCache = new Hashtable();
@@ -33,10 +33,11 @@ namespace NUtility
 
         private SettingsHelper()
         {
-            // Each new instance overwrites the static installDirectory with the running
-            // executable's folder, which replaces any value given to SetInstallDirectory
-            // beforehand.
-            installDirectory = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            // The running executable's folder, unless SetInstallDirectory was called beforehand.
+            if (installDirectory == null)
+            {
+                installDirectory = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            }
             if (!installDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 installDirectory += Path.DirectorySeparatorChar;
@@ -174,17 +175,27 @@ namespace NUtility
                 // 12:00:00 skips a write stamped 12:00:04.
                 if (lastFileWriteTime.AddSeconds(5.0).CompareTo(fi.LastWriteTimeUtc) < 0)
                 {
+                    bool mvpActive = false;
+                    String client = null;
                     if (settingsCache.ContainsKey("/MVPMode"))
                     {
-                        bool mvpActive = ((String)settingsCache["/MVPMode"]).Equals("true");
+                        mvpActive = ((String)settingsCache["/MVPMode"]).Equals("true");
                     }
                     if (settingsCache.ContainsKey("/ClientIdentifier"))
                     {
-                        String client = (String)settingsCache["/ClientIdentifier"];
+                        client = (String)settingsCache["/ClientIdentifier"];
                     }
-                    // Reload replaces settingsCache, so values set by SetOverride or unsaved
-                    // SetSetting calls are lost once the file changes on disk.
+                    // Reload replaces settingsCache, so the MVP mode and client identifier are put
+                    // back; other values set by SetOverride or unsaved SetSetting calls are lost.
                     Reload();
+                    if (mvpActive)
+                    {
+                        settingsCache["/MVPMode"] = "true";
+                    }
+                    if (client != null)
+                    {
+                        settingsCache["/ClientIdentifier"] = client;
+                    }
                     lastFileWriteTime = fi.LastWriteTimeUtc;
                 }
                 lastFileCheckTime = DateTime.Now;
@@ -389,10 +400,10 @@ namespace NUtility
             if (node != null)
             {
                 retVal = node.InnerText;
+                // Only found values are cached, so each caller of a missing setting gets its own
+                // default.
+                settingsCache[xpath] = retVal;
             }
-            // Missing nodes are cached with the caller's default, so a later call with a different
-            // default still returns the first one until the next reload.
-            settingsCache[xpath] = retVal;
             return retVal;
         }
 
@@ -462,8 +473,7 @@ namespace NUtility
 
         /// <summary>
         /// Saves to config.xml.new, keeps the previous file as config.xml.old, then swaps. A crash
-        /// mid-way leaves either the old or the new file in place. Errors are swallowed, so the
-        /// caller cannot tell whether the save failed.
+        /// mid-way leaves either the old or the new file in place. Errors are logged, not thrown.
         /// </summary>
         public void Save()
         {
@@ -486,7 +496,10 @@ namespace NUtility
                     File.Move(configFilename, configFilename + ".old");
                     File.Move(configFilename + ".new", configFilename);
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    Logger.Error("Unexpected error saving (" + GetUserDataDirectory() + "config.xml): " + ex.ToString());
+                }
             }
         }
 
@@ -639,7 +652,11 @@ namespace NUtility
         {
             String country = System.Globalization.CultureInfo.CurrentCulture.EnglishName;
             // Takes the text inside the parentheses, e.g. "English (United States)" gives "United
-            // States". Without parentheses, the length works out negative and Substring throws.
+            // States". A name without parentheses holds no country.
+            if (country.IndexOf('(') < 0)
+            {
+                return "";
+            }
             return country.Substring(country.IndexOf('(') + 1, country.LastIndexOf(')') - country.IndexOf('(') - 1);
         }
 
