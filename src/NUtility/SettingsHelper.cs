@@ -498,7 +498,7 @@ namespace NUtility
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error("Unexpected error saving (" + GetUserDataDirectory() + "config.xml): " + ex.ToString());
+                    Logger.Error("Unexpected error saving config.xml: " + ex.ToString());
                 }
             }
         }
