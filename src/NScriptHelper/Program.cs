@@ -47,9 +47,9 @@ namespace NScriptHelper
                 // from BitConverter minus its dashes, then lowercased in the compound. The user
                 // name is always empty, so the compound starts with a colon.
                 MD5CryptoServiceProvider hash = new MD5CryptoServiceProvider();
-                String hash1 = BitConverter.ToString(hash.ComputeHash(System.Text.Encoding.ASCII.GetBytes(pin))).Replace("-", "");
+                String pinHash = BitConverter.ToString(hash.ComputeHash(System.Text.Encoding.ASCII.GetBytes(pin))).Replace("-", "");
                 String user = "";
-                String compound = user.ToLower() + ":" + hash1.ToLower() + ":" + salt;
+                String compound = user.ToLower() + ":" + pinHash.ToLower() + ":" + salt;
                 String md5Pass = BitConverter.ToString(hash.ComputeHash(System.Text.Encoding.ASCII.GetBytes(compound))).Replace("-", "");
 
                 // Success is judged by a literal substring match, so a response formatted any
@@ -299,7 +299,7 @@ namespace NScriptHelper
                 {
                     String asUrl = server + "/services/service?" + asService + "&sid=" + sid;
                     WebClient client = new WebClient();
-                    string xml = client.DownloadString(asUrl);
+                    client.DownloadString(asUrl);
                 }
                 catch (Exception ex)
                 {
@@ -315,7 +315,7 @@ namespace NScriptHelper
         /// </summary>
         static void Rename(string fromFile, string toFile)
         {
-            String asService = "method=recording.rename" + "&from=" + Uri.EscapeDataString(fromFile) + "&to=" + Uri.EscapeDataString(toFile);
+            String asService = "method=recording.rename&from=" + Uri.EscapeDataString(fromFile) + "&to=" + Uri.EscapeDataString(toFile);
             sid = GetSID();
             if (sid != null)
             {
@@ -324,7 +324,7 @@ namespace NScriptHelper
                 {
                     String asUrl = server + "/services/service?" + asService + "&sid=" + sid;
                     WebClient client = new WebClient();
-                    string xml = client.DownloadString(asUrl);
+                    client.DownloadString(asUrl);
                 }
                 catch (Exception ex)
                 {
