@@ -43,7 +43,6 @@ namespace NUtility
                 installDirectory += Path.DirectorySeparatorChar;
             }
 
-            bool isLinux = false;
             // NEXTPVR_DATADIR wins over the install-relative data folder and is used as given,
             // apart from the trailing separator added below.
             dataDirectory = System.Environment.GetEnvironmentVariable("NEXTPVR_DATADIR");
@@ -109,7 +108,7 @@ namespace NUtility
                 Environment.SetEnvironmentVariable("NEXTPVR_DATADIR_USERDATA", userDataDirectory);
             }
 
-            if (!isLinux && Logger.LoggingEnabled())
+            if (Logger.LoggingEnabled())
             {
                 Console.WriteLine("NEXTPVR_INSTALLDIR " + installDirectory);
                 Console.WriteLine("NEXTPVR_DATADIR " + dataDirectory);
